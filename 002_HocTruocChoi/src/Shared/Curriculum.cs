@@ -1,5 +1,8 @@
 namespace HocTruocChoi.Shared;
 
+public sealed record LessonTopic(int No, string Title, int Semester);
+public sealed record Lesson(int No, int Topic, string Title);
+
 /// <summary>
 /// One grade's curriculum. Lesson numbers are 1-based indexes into Lessons.
 /// </summary>

@@ -98,3 +98,37 @@ public sealed class ResultReport
     public int Lesson { get; set; }
     public int UnlockMinutes { get; set; }
 }
+public sealed class SimilarHint
+{
+    public string Key { get; set; } = "";
+    public int Lesson { get; set; }
+    public string Section { get; set; } = "";
+    public string Text { get; set; } = "";
+}
+public sealed class DeviceCommand
+{
+    public string Id { get; set; } = "";
+    public string Type { get; set; } = "";
+    public string WinUser { get; set; } = "";
+    public int Minutes { get; set; }
+}
+public sealed class AppUse { public string Name { get; set; } = ""; public string Day { get; set; } = ""; public int Seconds { get; set; } }
+public sealed class WebVisit
+{
+    public string Url { get; set; } = "";
+    public string Title { get; set; } = "";
+    public DateTime At { get; set; }
+    public string Browser { get; set; } = "";
+}
+public sealed class QuestionView
+{
+    public string Id { get; set; } = "";
+    public int Index { get; set; }
+    public int Total { get; set; }
+    public string Text { get; set; } = "";
+    public string Kind { get; set; } = "";
+    public List<string> Choices { get; set; } = [];
+    public string Unit { get; set; } = "";
+    public int Lesson { get; set; }
+    public double Points { get; set; }
+}
