@@ -55,3 +55,19 @@ public sealed class AppTests(ServerFixture server) : IClassFixture<ServerFixture
         Assert.Contains("Dịch vụ dừng", File.ReadAllText(log));
     }
 }
+
+public sealed class PageTests
+{
+    [Fact]
+    public void PagesAreEmbeddedAndCallOnlyKnownCommands()
+    {
+        var asm = typeof(App).Assembly;
+        Assert.Subset(asm.GetManifestResourceNames().ToHashSet(), new HashSet<string> { "web/index.html", "web/app.js", "web/app.css" });
+        var js = new StreamReader(asm.GetManifestResourceStream("web/app.js")!).ReadToEnd();
+        var cmds = System.Text.RegularExpressions.Regex.Matches(js, @"call\('(\w+)'").Cast<System.Text.RegularExpressions.Match>().Select(m => m.Groups[1].Value).Distinct().ToList();
+        Assert.Contains("submit", cmds);
+        var r = new Rig();
+        foreach (var cmd in cmds.Where(c => c != "install"))
+            Assert.NotEqual("Lệnh không hợp lệ", (string?)r.Call(cmd, fromUi: true)["error"]);
+    }
+}
