@@ -48,6 +48,8 @@ public sealed class CloudTests(ServerFixture server) : IClassFixture<ServerFixtu
             var a = r.Ok("answer", new { id = qs[i].Id, value = given }, "be")!;
             Assert.Equal((i >= wrong, qs[i].CorrectText()), ((bool)a["correct"]!, (string)a["correctText"]!));
             Assert.Equal("Câu này đã chấm rồi, con bấm Tiếp nhé.", r.Error("answer", new { id = qs[i].Id, value = given }, "be"));
+            var resumed = r.Ok("startQuiz", user: "be")!;
+            Assert.Equal((qs[i].Id, true), ((string)resumed["question"]!["id"]!, (bool)resumed["answered"]!));
             done = r.Ok("next", user: "be")!;
         }
         Assert.Equal((true, 5 - wrong, 5, passed, passed ? 30 : 0),

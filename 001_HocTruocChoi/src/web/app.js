@@ -126,10 +126,11 @@ function powerCard() {
 
 async function startQuiz() {
   const d = await call('startQuiz');
-  if (d.test) paper(d.paper, d.draft || {}); else question(d.question);
+  if (d.test) paper(d.paper, d.draft || {}); else question(d.question, d.answered);
 }
 
-function question(q) {
+// answered: bài làm dở mở lại khi câu này đã chấm, chỉ còn bấm Tiếp.
+function question(q, answered) {
   view = 'quiz';
   const err = h('div.error');
   let input;
@@ -148,6 +149,7 @@ function question(q) {
       h('div', {}, a.explain ? h('p', {}, a.explain) : null, a.solution.length ? h('ul.steps', {}, a.solution.map(s => h('li', {}, s))) : null),
       h('div.row', {}, action('Tiếp', err, next)));
   });
+  if (answered) { send.remove(); feedback.append(h('div.row', {}, action('Tiếp', err, next))); }
   show(h('div.card', {}, h('div.muted', {}, `Câu ${q.index + 1}/${q.total}`), h('div.q', {}, q.text), input,
     h('div.row', {}, send), feedback, err));
 }

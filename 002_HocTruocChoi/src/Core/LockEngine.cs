@@ -216,7 +216,7 @@ public sealed class LockEngine
 
     static object View(QuizRun run) => run.Test
         ? new { test = true, paper = TestPaper.View(run.Questions), draft = run.Draft }
-        : new { test = false, question = run.Questions[run.Index].ToView(run.Index, run.Questions.Count) };
+        : new { test = false, question = run.Questions[run.Index].ToView(run.Index, run.Questions.Count), answered = run.AnsweredCurrent };
 
     public async Task<object> StartQuiz(string user)
     {
