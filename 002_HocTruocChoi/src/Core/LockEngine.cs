@@ -296,7 +296,7 @@ public sealed class LockEngine
             var p = Profile(user);
             var total = run.Questions.Count;
             var passed = run.Score >= Math.Min(p.PassScore, total);
-            Finish(user, run, p, passed, run.Score, run.Score, total);
+            Finish(user, run, p, passed, run.Score, run.Score, total, total);
             return new { done = true, score = run.Score, total, passed, unlockMinutes = passed ? p.UnlockMinutes : 0 };
         }
     }
@@ -342,10 +342,10 @@ public sealed class LockEngine
         }
     }
 
-    void Finish(string user, QuizRun run, ChildProfile p, bool passed, double points, int score, int total, double maxPoints = 0)
+    void Finish(string user, QuizRun run, ChildProfile p, bool passed, double points, int score, int total, double maxPoints)
     {
         var r = Rt(user);
-        r.Last = new LastResult { Score = score, Total = total, Passed = passed, Points = points, MaxPoints = run.Test ? maxPoints : total };
+        r.Last = new LastResult { Score = score, Total = total, Passed = passed, Points = points, MaxPoints = maxPoints };
         if (passed) r.BalanceMs += p.UnlockMinutes * 60_000L;
         r.Run = null;
         if (Paired)
@@ -353,7 +353,7 @@ public sealed class LockEngine
             _s.PendingResults.Add(new ResultReport
             {
                 ChildId = p.Id, WinUser = user, Grade = p.Grade, Score = score, Total = total, Items = run.Items,
-                Points = points, MaxPoints = r.Last.MaxPoints, Passed = passed, Lesson = p.CurrentLesson, UnlockMinutes = passed ? p.UnlockMinutes : 0,
+                Points = points, MaxPoints = maxPoints, Passed = passed, Lesson = p.CurrentLesson, UnlockMinutes = passed ? p.UnlockMinutes : 0,
             });
             if (_s.PendingResults.Count > 200) _s.PendingResults.RemoveAt(0);
         }
