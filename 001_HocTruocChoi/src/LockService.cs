@@ -98,13 +98,31 @@ sealed class LockService : ServiceBase
         {
             try
             {
-                var user = pipe.GetImpersonationUserName();
+                // Windows chỉ cho biết người gọi sau khi đã đọc từ pipe.
+                var line = await PipeIo.ReadLine(pipe, _stop.Token);
+                if (line == null) return;
+                var user = CallerName(pipe);
                 var fromUi = FromInstalledExe(pipe);
-                while (await PipeIo.ReadLine(pipe, _stop.Token) is { } line)
+                for (; line != null; line = await PipeIo.ReadLine(pipe, _stop.Token))
                     await PipeIo.WriteLine(pipe, await _handler!.Handle(line, user, fromUi), _stop.Token);
             }
             catch (OperationCanceledException) { }
             catch (Exception e) { App.Log("Lỗi kết nối pipe: " + e.Message); }
+        }
+    }
+
+    /// <summary>
+    /// Tên người dùng Windows của cửa sổ, ở mức Identification mà PipeClient cho phép; đọc tên khi đã
+    /// thôi mạo danh, bỏ phần trước dấu \.
+    /// </summary>
+    static string CallerName(NamedPipeServerStream pipe)
+    {
+        WindowsIdentity? id = null;
+        pipe.RunAsClient(() => id = WindowsIdentity.GetCurrent(TokenAccessLevels.Query));
+        using (id)
+        {
+            var name = id!.Name;
+            return name.Substring(name.LastIndexOf('\\') + 1);
         }
     }
 
