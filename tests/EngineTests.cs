@@ -54,7 +54,7 @@ public sealed class EngineTests
         Assert.Equal((false, 0.0), ((bool)item["full"]!, (double)item["earned"]!));
         Assert.NotEmpty(item["solution"]!.AsArray());
         var s = r.Ok("state")!;
-        Assert.Equal((false, 2700, 8.0), ((bool)s["locked"]!, (int)s["remainingSec"]!, (double)s["last"]!["points"]!));
+        Assert.Equal((true, true, 2700, 8.0), ((bool)s["locked"]!, (bool)s["paused"]!, (int)s["remainingSec"]!, (double)s["last"]!["points"]!));
         Assert.Equal("Con chưa mở bài làm.", r.Error("submit", new { answers }));
 
         r.Ok("startQuiz");

@@ -149,9 +149,9 @@ function question(q, answered) {
       h('div', {}, a.explain ? h('p', {}, a.explain) : null, a.solution.length ? h('ul.steps', {}, a.solution.map(s => h('li', {}, s))) : null),
       h('div.row', {}, action('Tiếp', err, next)));
   });
-  if (answered) { send.remove(); feedback.append(h('div.row', {}, action('Tiếp', err, next))); }
-  show(h('div.card', {}, h('div.muted', {}, `Câu ${q.index + 1}/${q.total}`), h('div.q', {}, q.text), input,
-    h('div.row', {}, send), feedback, err));
+  if (answered) feedback.append(h('div.row', {}, action('Tiếp', err, next)));
+  show(h('div.card', {}, h('div.muted', {}, `Câu ${q.index + 1}/${q.total}`), h('div.q', {}, q.text),
+    answered ? null : input, answered ? null : h('div.row', {}, send), feedback, err));
 }
 
 async function next() {

@@ -346,7 +346,8 @@ public sealed class LockEngine
     {
         var r = Rt(user);
         r.Last = new LastResult { Score = score, Total = total, Passed = passed, Points = points, MaxPoints = maxPoints };
-        if (passed) r.BalanceMs += p.UnlockMinutes * 60_000L;
+        // Giờ mới chỉ bắt đầu trừ khi con bấm "Chơi" (play bỏ tạm dừng).
+        if (passed) { r.BalanceMs += p.UnlockMinutes * 60_000L; r.Paused = true; }
         r.Run = null;
         if (Paired)
         {
