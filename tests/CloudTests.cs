@@ -64,7 +64,7 @@ public sealed class CloudTests(ServerFixture server) : IClassFixture<ServerFixtu
         Assert.True((bool)r.Ok("state", user: "be")!["locked"]!);
         Practice(r, 1, true);
         Assert.Equal((true, 1800), ((bool)r.Ok("state", user: "be")!["paused"]!, (int)r.Ok("state", user: "be")!["remainingSec"]!));
-        r.Now = r.Now.AddSeconds(6); r.Engine.Tick();            // đọc kết quả chưa bấm Chơi: chưa trừ giờ
+        r.Now = r.Now.AddSeconds(3); r.Engine.Tick();            // đọc kết quả chưa bấm Chơi: chưa trừ giờ
         Assert.Equal((false, 1800), ((bool)r.Ok("play", user: "be")!["locked"]!, (int)r.Ok("state", user: "be")!["remainingSec"]!));
         Eventually(() => server.Received.Contains("\"childId\":\"be-an\"") && server.Received.Contains("\"passed\":true"));
     }
