@@ -54,6 +54,22 @@ public sealed class AppTests(ServerFixture server) : IClassFixture<ServerFixture
         Assert.True(File.Exists(state));
         Assert.Contains("Dịch vụ dừng", File.ReadAllText(log));
     }
+
+    [Fact]
+    public void LockWindowExitsWhenItsPageCannotOpen()
+    {
+        // Một tệp chiếm tên thư mục hồ sơ trình duyệt, nên WebView2 không mở được trang.
+        var xdg = Path.Combine(Path.GetTempPath(), "hoc-xdg-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(xdg);
+        File.WriteAllText(Path.Combine(xdg, "HocTruocChoi"), "");
+        var exe = Path.Combine(AppContext.BaseDirectory, "HocTruocChoi.exe");
+        var psi = new System.Diagnostics.ProcessStartInfo("xvfb-run", $"-a mono \"{exe}\" --ui") { UseShellExecute = false };
+        psi.EnvironmentVariables["XDG_DATA_HOME"] = xdg;
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var exited = p.WaitForExit(30000);
+        if (!exited) p.Kill();
+        Assert.Equal(0, exited ? p.ExitCode : -1);
+    }
 }
 
 public sealed class PageTests

@@ -146,6 +146,8 @@ sealed class HostForm : Form
                 MessageBox.Show(ex is WebView2RuntimeNotFoundException
                     ? "Máy thiếu Microsoft Edge WebView2. Cài từ trang Microsoft rồi chạy lại."
                     : "Không mở được giao diện. Đóng các cửa sổ của app rồi mở lại (hoặc khởi động lại máy).", Text);
+            // A lock window without its page would stay blank and topmost; exit as after a browser crash.
+            else { _allowClose = true; Application.Exit(); }
             return;
         }
 

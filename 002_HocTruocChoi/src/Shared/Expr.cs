@@ -284,7 +284,7 @@ public static class Expr
                     {
                         "max" => args.Max(),
                         "min" => args.Min(),
-                        "round" when args.Count == 2 && args[1].IsInteger => args[0].Round((int)args[1].Num),
+                        "round" when args.Count == 2 && args[1].IsInteger => args[0].Round((int)BigInteger.Min(BigInteger.Max(args[1].Num, -1), 7)),
                         _ => throw new MathError("Hàm không hỗ trợ: " + name),
                     };
                 }
