@@ -160,17 +160,17 @@ public static class Expr
         /// Holds the input text exactly as given. Letters are lowercased only when a function name
         /// is read.
         /// </summary>
-        private string lc;
+        private string text;
         public int Pos;
 
         public Parser(string s)
         {
-            this.lc = s;
+            this.text = s;
         }
 
-        public bool End => Pos >= lc.Length;
+        public bool End => Pos >= text.Length;
 
-        private char Cur => Pos < lc.Length ? lc[Pos] : '\0';
+        private char Cur => Pos < text.Length ? text[Pos] : '\0';
 
         public void SkipWs()
         {
@@ -262,7 +262,7 @@ public static class Expr
                 {
                     var s = Pos;
                     while (!End && char.IsLetter(Cur)) Pos++;
-                    var name = lc[s..Pos].ToLowerInvariant();
+                    var name = text[s..Pos].ToLowerInvariant();
                     SkipWs();
                     if (Cur != '(') throw new MathError($"Không hiểu '{name}'");
                     Pos++;
@@ -305,11 +305,11 @@ public static class Expr
                 Pos++;
             }
             if (Pos == s) throw new MathError($"Cần một số ở vị trí {Pos}");
-            var whole = lc[s..Pos];
+            var whole = text[s..Pos];
             var frac = "";
             // A separator counts as a decimal point only when a digit follows it. This leaves a
             // trailing ',' free to act as an argument separator.
-            if ((Cur == '.' || Cur == ',') && Pos + 1 < lc.Length && char.IsAsciiDigit(lc[Pos + 1]))
+            if ((Cur == '.' || Cur == ',') && Pos + 1 < text.Length && char.IsAsciiDigit(text[Pos + 1]))
             {
                 Pos++;
                 var s2 = Pos;
@@ -317,7 +317,7 @@ public static class Expr
                 {
                     Pos++;
                 }
-                frac = lc[s2..Pos];
+                frac = text[s2..Pos];
             }
             // Limits the total digit count so the BigInteger stays small. The 30-digit cap also
             // bounds the power of ten used as the denominator.
