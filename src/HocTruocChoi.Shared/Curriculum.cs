@@ -36,12 +36,12 @@ public sealed class Book(int grade, LessonTopic[] topics, Lesson[] lessons)
     {
         current = Clamp(current);
         var plan = new List<int>();
-        var cur = (int)Math.Ceiling(count * 0.6);
+        var fixedSlots = (int)Math.Ceiling(count * 0.6);
         for (var i = 0; i < count; i++)
         {
             // When current is 2 or less, random earlier picks are skipped entirely, so every slot
             // follows the fixed pattern.
-            plan.Add(i < cur || current <= 2 ? (i % 3 == 2 && current > 1 ? current - 1 : current) : rnd.Next(1, current));
+            plan.Add(i < fixedSlots || current <= 2 ? (i % 3 == 2 && current > 1 ? current - 1 : current) : rnd.Next(1, current));
         }
 
         return plan;

@@ -424,8 +424,8 @@ public static class OfflineQuiz
         {
             case 1:
             {
-                // goi is a multiple of 12, so both goi/3 and goi/4 are whole numbers.
-                int goi = r.Next(2, 10) * 12;
+                // daiVai is a multiple of 12, so both daiVai/3 and daiVai/4 are whole numbers.
+                int daiVai = r.Next(2, 10) * 12;
                 switch (r.Next(6))
                 {
                     // N is a multiple of 56 = 7·8, so the 2/7 and 3/8 parts are whole litres.
@@ -455,10 +455,10 @@ public static class OfflineQuiz
                         return W($"Cửa hàng có {thung} thùng nước, mỗi thùng {chai} chai. Buổi sáng cửa hàng bán được {conLai} chai. Hỏi cửa hàng còn lại bao nhiêu chai nước?", "chai",
                         "Tìm số chai có lúc đầu rồi trừ đi số chai đã bán.",
                         ("Số chai lúc đầu", $"{thung}*{chai}"), ("Số chai còn lại", $"{thung}*{chai}-{conLai}")); }
-                    default: { return W($"Một tấm vải dài {goi} m. Lần đầu người ta cắt đi 1/3 tấm vải, lần sau cắt đi 1/4 tấm vải. Hỏi tấm vải còn lại bao nhiêu mét?", "m",
+                    default: { return W($"Một tấm vải dài {daiVai} m. Lần đầu người ta cắt đi 1/3 tấm vải, lần sau cắt đi 1/4 tấm vải. Hỏi tấm vải còn lại bao nhiêu mét?", "m",
                         "Tìm số mét vải cắt mỗi lần rồi lấy cả tấm trừ đi.",
-                        ("Lần đầu cắt đi", $"{goi}/3"), ("Lần sau cắt đi", $"{goi}/4"),
-                        ("Tấm vải còn lại", $"{goi}-{goi}/3-{goi}/4")); }
+                        ("Lần đầu cắt đi", $"{daiVai}/3"), ("Lần sau cắt đi", $"{daiVai}/4"),
+                        ("Tấm vải còn lại", $"{daiVai}-{daiVai}/3-{daiVai}/4")); }
                 }
             }
             case 2 or 4:
@@ -493,21 +493,21 @@ public static class OfflineQuiz
                         ("Diện tích trồng cây (ha)", $"({da}*{ro}-{duong})/10000"));
                 }
                 // day is a multiple of 25, so day·boi/5 is a whole width.
-                int day = r.Next(4, 16)*25, boi = r.Next(2, 5), thocTuTong = r.Next(5, 8)*10;
-                return W($"Một thửa ruộng hình chữ nhật có chiều dài {day} m, chiều rộng bằng {boi}/5 chiều dài. Cứ 100 m² thu hoạch được {thocTuTong} kg thóc. Hỏi thửa ruộng đó thu hoạch được bao nhiêu ki-lô-gam thóc?", "kg",
+                int day = r.Next(4, 16)*25, boi = r.Next(2, 5), thocMoi100 = r.Next(5, 8)*10;
+                return W($"Một thửa ruộng hình chữ nhật có chiều dài {day} m, chiều rộng bằng {boi}/5 chiều dài. Cứ 100 m² thu hoạch được {thocMoi100} kg thóc. Hỏi thửa ruộng đó thu hoạch được bao nhiêu ki-lô-gam thóc?", "kg",
                     "Tìm chiều rộng, tính diện tích, rồi xem diện tích gấp 100 m² bao nhiêu lần.",
                     ("Chiều rộng thửa ruộng", $"{day}*{boi}/5"), ("Diện tích thửa ruộng", $"{day}*({day}*{boi}/5)"),
-                        ("Số thóc thu được", $"{day}*({day}*{boi}/5)/100*{thocTuTong}"));
+                        ("Số thóc thu được", $"{day}*({day}*{boi}/5)/100*{thocMoi100}"));
             }
             case 5:
             {
                 if (r.Next(2) == 0)
                 {
                     // The base is even, so the triangle area is a whole number of m².
-                    int d2 = r.Next(6, 30)*2, cao = r.Next(5, 25), tren = r.Next(2, 6);
-                    return W($"Một mảnh đất hình tam giác có độ dài đáy {d2} m, chiều cao {cao} m. Trên mảnh đất người ta trồng ngô, cứ mỗi mét vuông thu được {tren} kg ngô. Hỏi cả mảnh đất thu được bao nhiêu ki-lô-gam ngô?", "kg",
+                    int d2 = r.Next(6, 30)*2, cao = r.Next(5, 25), ngoMoiM2 = r.Next(2, 6);
+                    return W($"Một mảnh đất hình tam giác có độ dài đáy {d2} m, chiều cao {cao} m. Trên mảnh đất người ta trồng ngô, cứ mỗi mét vuông thu được {ngoMoiM2} kg ngô. Hỏi cả mảnh đất thu được bao nhiêu ki-lô-gam ngô?", "kg",
                         "Tính diện tích tam giác (đáy × chiều cao : 2) rồi nhân với số ki-lô-gam mỗi mét vuông.",
-                        ("Diện tích mảnh đất", $"{d2}*{cao}/2"), ("Số ngô thu được", $"{d2}*{cao}/2*{tren}"));
+                        ("Diện tích mảnh đất", $"{d2}*{cao}/2"), ("Số ngô thu được", $"{d2}*{cao}/2*{ngoMoiM2}"));
                 }
                 // dayNho is even and below day, so the top base is the shorter one.
                 int day = r.Next(10, 30)*2, dayNho = r.Next(5, day/2)*2, caoT = r.Next(6, 20), phanTram = r.Next(1, 4)*20;
@@ -555,32 +555,32 @@ public static class OfflineQuiz
                         "Mỗi giờ hai xe đi gần nhau thêm một quãng bằng tổng hai vận tốc.",
                         ("Mỗi giờ hai xe đi được", $"{v1}+{v2}"), ("Quãng đường AB dài", $"({v1}+{v2})*{gio}"));
                 }
-                // The trip lasts phut hours plus 30 minutes, and the 30-minute rest cancels that,
+                // The trip lasts soGio hours plus 30 minutes, and the 30-minute rest cancels that,
                 // so the speed is exactly v.
-                int h1 = r.Next(6, 9), phut = r.Next(2, 5), v = r.Next(8, 13)*5;
-                return W($"Một ô tô đi từ A lúc {h1} giờ 15 phút và đến B lúc {h1+phut} giờ 45 phút. Dọc đường ô tô nghỉ 30 phút. Quãng đường AB dài {v*phut} km. Tính vận tốc của ô tô.", "km/giờ",
+                int h1 = r.Next(6, 9), soGio = r.Next(2, 5), v = r.Next(8, 13)*5;
+                return W($"Một ô tô đi từ A lúc {h1} giờ 15 phút và đến B lúc {h1+soGio} giờ 45 phút. Dọc đường ô tô nghỉ 30 phút. Quãng đường AB dài {v*soGio} km. Tính vận tốc của ô tô.", "km/giờ",
                     "Tìm thời gian ô tô thực sự đi (trừ thời gian nghỉ) rồi lấy quãng đường chia thời gian.",
-                    ("Thời gian từ lúc đi đến lúc đến (giờ)", $"{phut}+30/60"), ("Thời gian ô tô thực sự đi (giờ)", $"{phut}+30/60-30/60"),
-                    ("Vận tốc của ô tô", $"{v*phut}/{phut}"));
+                    ("Thời gian từ lúc đi đến lúc đến (giờ)", $"{soGio}+30/60"), ("Thời gian ô tô thực sự đi (giờ)", $"{soGio}+30/60-30/60"),
+                    ("Vận tốc của ô tô", $"{v*soGio}/{soGio}"));
             }
             default:
             {
                 if (r.Next(2) == 0)
                 {
-                    // tong = 20m and viTri = 5n, so the red count tong·viTri/100 = m·n is whole.
-                    int tong = r.Next(3, 9)*20, viTri = r.Next(2, 8)*5;
-                    return W($"Trong hộp có {tong} viên bi, trong đó {viTri}% là bi đỏ, còn lại là bi xanh. Hỏi số bi xanh nhiều hơn số bi đỏ bao nhiêu viên?", "viên",
+                    // tong = 20m and phanTram = 5n, so the red count tong·phanTram/100 = m·n is whole.
+                    int tong = r.Next(3, 9)*20, phanTram = r.Next(2, 8)*5;
+                    return W($"Trong hộp có {tong} viên bi, trong đó {phanTram}% là bi đỏ, còn lại là bi xanh. Hỏi số bi xanh nhiều hơn số bi đỏ bao nhiêu viên?", "viên",
                         "Tìm số bi đỏ, số bi xanh rồi tìm hiệu.",
-                        ("Số bi đỏ", $"{tong}*{viTri}/100"), ("Số bi xanh", $"{tong}-{tong}*{viTri}/100"),
-                        ("Bi xanh nhiều hơn bi đỏ", $"{tong}-{tong}*{viTri}/100-{tong}*{viTri}/100"));
+                        ("Số bi đỏ", $"{tong}*{phanTram}/100"), ("Số bi xanh", $"{tong}-{tong}*{phanTram}/100"),
+                        ("Bi xanh nhiều hơn bi đỏ", $"{tong}-{tong}*{phanTram}/100-{tong}*{phanTram}/100"));
                 }
-                // Both values are multiples of 10, and viTri2 ≥ 60 keeps the football count above
+                // Both values are multiples of 10, and phanTram2 ≥ 60 keeps the football count above
                 // badminton, so the difference is positive.
-                int tong2 = r.Next(4, 10)*10, viTri2 = r.Next(6, 9)*10;
-                return W($"Có {tong2} bạn được hỏi về môn thể thao yêu thích. Số bạn thích bóng đá chiếm {viTri2}%, số còn lại thích cầu lông. Hỏi số bạn thích bóng đá nhiều hơn số bạn thích cầu lông bao nhiêu bạn?", "bạn",
+                int tong2 = r.Next(4, 10)*10, phanTram2 = r.Next(6, 9)*10;
+                return W($"Có {tong2} bạn được hỏi về môn thể thao yêu thích. Số bạn thích bóng đá chiếm {phanTram2}%, số còn lại thích cầu lông. Hỏi số bạn thích bóng đá nhiều hơn số bạn thích cầu lông bao nhiêu bạn?", "bạn",
                     "Tìm số bạn thích bóng đá, số bạn thích cầu lông rồi tìm hiệu.",
-                    ("Số bạn thích bóng đá", $"{tong2}*{viTri2}/100"), ("Số bạn thích cầu lông", $"{tong2}-{tong2}*{viTri2}/100"),
-                    ("Số bạn thích bóng đá nhiều hơn", $"{tong2}*{viTri2}/100-({tong2}-{tong2}*{viTri2}/100)"));
+                    ("Số bạn thích bóng đá", $"{tong2}*{phanTram2}/100"), ("Số bạn thích cầu lông", $"{tong2}-{tong2}*{phanTram2}/100"),
+                    ("Số bạn thích bóng đá nhiều hơn", $"{tong2}*{phanTram2}/100-({tong2}-{tong2}*{phanTram2}/100)"));
             }
         }
     }

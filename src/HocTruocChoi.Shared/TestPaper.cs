@@ -45,7 +45,7 @@ public static class TestPaper
         IEnumerable<Question> review, IEnumerable<Question> fresh,
         Func<string, int, List<Question>> backup)
     {
-        var good = review.ToList();
+        var reviews = review.ToList();
         var news = fresh.ToList();
         var all = new List<Question>();
         foreach (var spec in Blueprint)
@@ -73,7 +73,7 @@ public static class TestPaper
                 }
             }
             // Mỗi mục lấy một câu ôn, rồi câu mới; nguồn dự phòng chỉ bù phần còn thiếu.
-            Take(good, 1);
+            Take(reviews, 1);
             Take(news, spec.Count);
             if (part.Count < spec.Count)
             {
