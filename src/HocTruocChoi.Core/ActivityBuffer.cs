@@ -13,7 +13,7 @@ public sealed class ActivityBuffer
     /// report taking arrive from different callers.
     /// </summary>
     private readonly object _gate = new();
-    private readonly Dictionary<string, UserActivity> _u = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, UserActivity> _users = new(StringComparer.OrdinalIgnoreCase);
     public const int MaxVisitsPerUser = 1500, MaxAppsPerUser = 300;
 
     /// <summary>
@@ -23,12 +23,12 @@ public sealed class ActivityBuffer
     public ActivityBuffer(ActivityReport? saved)
     {
         foreach (var u in saved?.Users ?? new List<UserActivity>())
-            if (u.WinUser.Length > 0) _u[u.WinUser] = u;
+            if (u.WinUser.Length > 0) _users[u.WinUser] = u;
     }
     /// <summary>
     /// Creates the user entry on first use, so callers must already hold the lock.
     /// </summary>
-    private UserActivity For(string user) => _u.TryGetValue(user, out var v) ? v : _u[user] = new UserActivity { WinUser = user };
+    private UserActivity For(string user) => _users.TryGetValue(user, out var v) ? v : _users[user] = new UserActivity { WinUser = user };
     public static string CleanName(string s, int max)
     {
         // Control characters are removed before trimming, then the result is cut to max
@@ -74,9 +74,9 @@ public sealed class ActivityBuffer
     {
         lock (_gate)
         {
-            var users = _u.Values.Where(a => a.Apps.Count > 0 || a.Visits.Count > 0).ToList();
+            var users = _users.Values.Where(a => a.Apps.Count > 0 || a.Visits.Count > 0).ToList();
             // Take empties the buffer, so a failed send must hand the report back through Restore.
-            _u.Clear();
+            _users.Clear();
             return users.Count == 0 ? null : new ActivityReport { Users = users };
         }
     }
@@ -103,7 +103,7 @@ public sealed class ActivityBuffer
         // Lists are copied so the caller can read them while new activity is still being added.
         lock (_gate) return new ActivityReport
         {
-            Users = _u.Values.Select(a => new UserActivity { WinUser = a.WinUser, Apps = a.Apps.ToList(), Visits = a.Visits.ToList() }).ToList()
+            Users = _users.Values.Select(a => new UserActivity { WinUser = a.WinUser, Apps = a.Apps.ToList(), Visits = a.Visits.ToList() }).ToList()
         };
     }
 }

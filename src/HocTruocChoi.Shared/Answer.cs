@@ -55,14 +55,14 @@ public static class Answer
                 return res;
             }
 
-            var no = t.Replace(" ", "");
-            if (no.Length == 0)
+            var noSpaces = t.Replace(" ", "");
+            if (noSpaces.Length == 0)
             {
                 return res;
             }
 
             // Ký tự lạ như "32 jdjj" thì không hợp lệ
-            foreach (var c in no)
+            foreach (var c in noSpaces)
             {
                 if (!char.IsAsciiDigit(c) && c != ',' && c != '.')
                 {
@@ -70,13 +70,13 @@ public static class Answer
                 }
             }
             // Kiểu VN: chấm nhóm ngàn 25.000.000, phẩy thập phân
-            if (no.Count(c => c == ',') <= 1 && TryDec(no.Replace(".", "").Replace(',', '.'), out var vi) && IsGroupedOk(no, '.'))
+            if (noSpaces.Count(c => c == ',') <= 1 && TryDec(noSpaces.Replace(".", "").Replace(',', '.'), out var vi) && IsGroupedOk(noSpaces, '.'))
             {
                 Add(vi);
             }
             // English reading: one dot as the decimal mark and no comma. So "7.5" is 7.5, and
             // "1.234" gives both 1.234 and, from the Vietnamese reading, 1234.
-            if (no.Count(c => c == '.') <= 1 && !no.Contains(',') && TryDec(no, out var en))
+            if (noSpaces.Count(c => c == '.') <= 1 && !noSpaces.Contains(',') && TryDec(noSpaces, out var en))
             {
                 Add(en);
             }
