@@ -12,10 +12,10 @@ namespace HocTruocChoi.Core;
 public sealed class CommandHandler
 {
     private readonly LockEngine engine;
-    private readonly IPlatform pf;
+    private readonly IPlatform platform;
     public const int MaxRequestBytes = 64 * 1024;
 
-    public CommandHandler(LockEngine engine, IPlatform pf) { this.engine = engine; this.pf = pf; }
+    public CommandHandler(LockEngine engine, IPlatform platform) { this.engine = engine; this.platform = platform; }
 
     /// <summary>fromUi: lời gọi nội bộ từ popup của đúng Windows user (có identity Windows);
     /// từ IPC phải false (chống giả mạo user).</summary>
@@ -43,14 +43,14 @@ public sealed class CommandHandler
         }
         catch (Exception e) when (e is JsonException or InvalidOperationException or FormatException or System.Net.Http.HttpRequestException or TaskCanceledException)
         {
-            pf.Log("Lỗi lệnh: " + e);
+            platform.Log("Lỗi lệnh: " + e);
             // Network failures and timeouts get a fixed message instead of the exception text.
             return Reply(id, false, null, e is System.Net.Http.HttpRequestException or TaskCanceledException
                 ? "Không kết nối được máy chủ. Kiểm tra mạng rồi thử lại." : e.Message, false);
         }
         catch (Exception e)
         {
-            pf.Log("Lỗi không lường trước: " + e);
+            platform.Log("Lỗi không lường trước: " + e);
             // Anything unexpected is logged but answered with a generic message, so no internal
             // detail leaks.
             return Reply(id, false, null, "Có lỗi xảy ra, thử lại nhé.", false);
@@ -63,7 +63,7 @@ public sealed class CommandHandler
     private static string? Str(JsonObject a, string k) => (a[k] as JsonValue)?.TryGetValue<string>(out var s) == true ? s : null;
     private static int Int(JsonObject a, string k, int def = 0)
     {
-        if ((a[k] as JsonValue) is not JsonValue v) return def;
+        if (a[k] is not JsonValue v) return def;
         if (v.TryGetValue<int>(out var i)) return i;
         // Fractional numbers are truncated toward zero, so 2.9 becomes 2.
         if (v.TryGetValue<double>(out var d)) return (int)d;

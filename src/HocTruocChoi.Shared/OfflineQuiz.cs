@@ -358,12 +358,11 @@ public static class OfflineQuiz
     static Question AsChoice(Question q, Random r)
     {
         if (q.Kind == "choice") return q;
-        // Non-choice generators always set Expr, so the null-forgiving use relies on that.
-        var expr = q.Expr!;
+        var expr = q.Expr;
         // The unit is moved into the question text unless it already appears there. Distractors
         // are the answer ×10, ÷10, +1 and ×2, filtered by Choice.
         var c = Choice(q.Text + (q.Unit.Length > 0 && !q.Text.Contains(q.Unit) ? $" (đơn vị: {q.Unit})" : ""),
-                       expr, q.Explain!, r, $"({expr})*10", $"({expr})/10", $"({expr})+1", $"({expr})*2");
+                       expr, q.Explain, r, $"({expr})*10", $"({expr})/10", $"({expr})+1", $"({expr})*2");
         c.Unit = ""; // đơn vị đã dùng trong câu hỏi, không lặp ở các lựa chọn
 
         return c;
